@@ -39,7 +39,7 @@ namespace hsr
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
             IDictionary<string, string> queryParameters = this.NavigationContext.QueryString;
-            if (queryParameters.ContainsKey("trid"))
+            if (queryParameters.ContainsKey("resetReminder"))
             {
                 String trid = queryParameters["resetReminder"];
                 try
@@ -135,9 +135,10 @@ namespace hsr
             toPicker.SelectedIndex = App.cityList.Count() - 1;
             int ind = 0;
 
-            // Gives a timetable index from the clock. At 10:15 this is 20 + 1 - 13 = 8, and at
-            // 6:45 it is 12 + 0 - 13 = -1, which becomes 0 below.
-            ind = (DateTime.Now.Hour * 2) + ((DateTime.Now.Minute > 30) ? 0 : 1) - 13;
+            // Gives the index of the half hour the clock is in. At 10:15 this is 20 + 0 - 13 = 7
+            // (10:00), at 10:30 it is 20 + 1 - 13 = 8 (10:30), and before 6:30 it is below 0, which
+            // becomes 0 below.
+            ind = (DateTime.Now.Hour * 2) + ((DateTime.Now.Minute >= 30) ? 1 : 0) - 13;
             if (ind < 0)
                 ind = 0;
             if (ind > 35)

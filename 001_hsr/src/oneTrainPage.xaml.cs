@@ -108,7 +108,7 @@ namespace hsr
                     reminder.BeginTime = RemindDateTime;
                     reminder.Content = lri_Content;
                     reminder.RecurrenceType = RecurrenceInterval.None;
-                    reminder.NavigationUri = new Uri("/MainPage.xaml?resetReminder=reminderKey", UriKind.RelativeOrAbsolute);
+                    reminder.NavigationUri = new Uri("/MainPage.xaml?resetReminder=" + reminderName, UriKind.RelativeOrAbsolute);
                     try
                     {
                         // Remove throws when no reminder of that name exists; that case is

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -72,6 +71,28 @@ namespace SelneZa.cc.alnero.utils
         }
 
 
+
+        /// <summary>
+        /// Shows a newly picked item, its face on FrontGrid and its text on BackGrid, flips it with
+        /// the timer and picks again after the item's seconds.
+        /// </summary>
+        public void Refresh()
+        {
+            selectedItem = ramdomPick();
+            FrontGrid.Children.Clear();
+            if (selectedItem.image != null && selectedItem.image != "")
+            {
+                FrontGrid.Children.Add(getImageGrid(selectedItem.image, selectedItem.background));
+            }
+            else
+            {
+                FrontGrid.Children.Add(getTextGrid(selectedItem.text, selectedItem.foreground, selectedItem.background));
+            }
+            BackGrid.Children.Clear();
+            BackGrid.Children.Add(getTextGrid(selectedItem.text, selectedItem.foreground, selectedItem.background));
+            StartTimer();
+            UIHelper.SetTimeout(selectedItem.seconds * 1000, Refresh);
+        }
 
         void adRotator_Tap(object sender, GestureEventArgs ge)
         {
