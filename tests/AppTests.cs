@@ -117,7 +117,7 @@ namespace Tests
             if (now < new TimeSpan(6, 30, 0))
                 Assert.Equal(new TimeSpan(6, 30, 0), shown);
             else
-                Assert.InRange(now - shown, TimeSpan.Zero, TimeSpan.FromSeconds(30 * 60 - 1 + 5));
+                Assert.InRange(now - shown, TimeSpan.FromSeconds(-5), TimeSpan.FromSeconds(30 * 60 - 1)); // the page loads just after Started
         }
 
         [Fact]
