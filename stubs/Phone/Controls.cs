@@ -14,11 +14,7 @@ namespace System.Windows.Controls
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
     public class SelectionChangedEventArgs : RoutedEventArgs { }
 
-    public class Control : FrameworkElement
-    {
-        public Brush Background { get; set; }
-        public Brush Foreground { get; set; }
-    }
+    public class Control : FrameworkElement { }
 
     public class UserControl : Control
     {
@@ -133,7 +129,7 @@ namespace System.Windows.Media
 
     public class ImageSource : DependencyObject { }
     public class Transform : DependencyObject { }
-    public class TranslateTransform : Transform { public double X { get; set; } public double Y { get; set; } }
+    public class TranslateTransform : Transform { public double Y { get; set; } }
     public class Projection : DependencyObject { }
 
     public class PlaneProjection : Projection

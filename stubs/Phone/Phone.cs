@@ -237,7 +237,6 @@ namespace Microsoft.Phone.Info
         static readonly Dictionary<string, object> properties = new Dictionary<string, object>
         {
             ["DeviceManufacturer"] = "Stand-in",
-            ["DeviceName"] = "Phone stand-in",
             ["DeviceUniqueId"] = SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)),
         };
         public static bool TryGetValue(string propertyName, out object propertyValue) => properties.TryGetValue(propertyName, out propertyValue);

@@ -44,7 +44,6 @@ namespace System.Windows
     public class DependencyObject
     {
         readonly Dictionary<DependencyProperty, object> values = new Dictionary<DependencyProperty, object>();
-        public Dispatcher Dispatcher => Deployment.Current.Dispatcher;
         public object GetValue(DependencyProperty dp) => values.TryGetValue(dp, out var v) ? v : dp.DefaultValue;
         public void SetValue(DependencyProperty dp, object value) { values[dp] = value; }
     }
