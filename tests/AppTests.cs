@@ -56,9 +56,12 @@ namespace Tests
             this.phone = phone;
             host = phone.Host;
             while (PhoneDevice.Answers.TryTake(out _)) { }
-            Ui.Invoke(() => { while (host.Frame.BackKey()) { } });
+            Home();
             lock (PhoneDevice.Out) phone.Device.GetStringBuilder().Clear();
         }
+
+        /// <summary>Back keys until the first page's first tab.</summary>
+        void Home() => Ui.Invoke(() => { while (host.Frame.BackKey()) { } });
 
         T El<T>(string name) => (T)(object)host.Find(name);
         string Text(string name) => El<TextBlock>(name).Text;
@@ -208,7 +211,7 @@ namespace Tests
 
             if (DateTime.Now.TimeOfDay < new TimeSpan(6, 40, 0))
                 return; // today's first train hasn't left yet, and the date picker offers no earlier day
-            Ui.Invoke(() => { while (host.Frame.BackKey()) { } });
+            Home();
             Search(0, 7, 0);
             host.Do("pick trainListBox 0");
             PhoneDevice.Answers.Add("ok");

@@ -10,9 +10,9 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Controls.Maps;
 using Microsoft.Phone.Scheduler;
@@ -57,9 +57,7 @@ namespace Stubs
         {
             Ui.Invoke(() =>
             {
-                var hsr = Assembly.Load("hsr");
-                var app = XElement.Load(hsr.GetManifestResourceStream("App.xaml")).Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Class").Value;
-                Activator.CreateInstance(hsr.GetType(app, true));
+                Activator.CreateInstance(XamlLoader.ClassOf(Assembly.Load("hsr"), "App.xaml"));
                 PhoneApplicationService.Current.RaiseLaunching();
                 PhoneDevice.Frame.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
             });

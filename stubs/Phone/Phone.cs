@@ -11,8 +11,8 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Markup;
 using System.Windows.Navigation;
-using System.Xml.Linq;
 using Stubs;
 
 namespace Microsoft.Phone.Controls
@@ -43,10 +43,7 @@ namespace Microsoft.Phone.Controls
             try
             {
                 string path = source.OriginalString.Split('?')[0].TrimStart('/');
-                var app = Application.Current.GetType().Assembly;
-                var xaml = XElement.Load(app.GetManifestResourceStream(path));
-                string cls = (string)xaml.Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Class");
-                page = (PhoneApplicationPage)Activator.CreateInstance(app.GetType(cls, true));
+                page = (PhoneApplicationPage)Activator.CreateInstance(XamlLoader.ClassOf(Application.Current.GetType().Assembly, path));
             }
             catch (Exception ex)
             {

@@ -35,6 +35,10 @@ namespace System.Windows.Markup
                 t.Target = scope[t.TargetName];
         }
 
+        /// <summary>The type that the embedded view at path names in its x:Class.</summary>
+        public static Type ClassOf(Assembly assembly, string path)
+            => assembly.GetType(XElement.Load(assembly.GetManifestResourceStream(path)).Attribute(X + "Class").Value, true);
+
         static object Create(XElement el, object component, Dictionary<string, object> scope, List<Timeline> timelines)
         {
             var obj = Activator.CreateInstance(TypeOf(el.Name) ?? throw new InvalidOperationException("Unknown element " + el.Name));
