@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Device.Location;
 using System.Diagnostics;
 using System.IO;
@@ -190,6 +191,12 @@ namespace Tests
 
             host.Do("open /MapPage.xaml?station=高雄");
             Assert.Equal(Visibility.Collapsed, El<MapLayer>("pushpinLayer").Visibility);
+
+            var culture = OnUi(() => CultureInfo.CurrentCulture);
+            Ui.Invoke(() => CultureInfo.CurrentCulture = new CultureInfo("de-DE")); // a comma decimal separator
+            try { host.Do("open /MapPage.xaml?station=台中"); }
+            finally { Ui.Invoke(() => CultureInfo.CurrentCulture = culture); }
+            Assert.Equal(24.1122, El<Map>("map").Center.Latitude);
         }
 
         [Fact]

@@ -203,14 +203,14 @@ namespace hsr
         {
             // mySplashInited is never set to true here, so each call creates a new SplashPopup
             // child.
-            if (mySplashInited == false)
-            {
-                mySplash.Child = new SplashPopup();
-            }
-            // Popup state must change on the UI thread; BeginInvoke allows this to be called from
-            // network callbacks.
+            // The child and the popup state must change on the UI thread; BeginInvoke allows this
+            // to be called from network callbacks.
             Deployment.Current.Dispatcher.BeginInvoke(delegate()
             {
+                if (mySplashInited == false)
+                {
+                    mySplash.Child = new SplashPopup();
+                }
                 if (show == true)
                 {
                     mySplash.IsOpen = true;
@@ -229,12 +229,12 @@ namespace hsr
         public static void showLoading(bool show)
         {
             // loadingInited is never set, so a new LoadingPopup replaces the child on every call.
-            if (loadingInited == false)
-            {
-                loadingPopup.Child = new LoadingPopup();
-            }
             Deployment.Current.Dispatcher.BeginInvoke(delegate()
             {
+                if (loadingInited == false)
+                {
+                    loadingPopup.Child = new LoadingPopup();
+                }
                 if (show == true)
                 {
                     loadingPopup.IsOpen = true;

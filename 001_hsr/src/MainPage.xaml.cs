@@ -194,7 +194,9 @@ namespace hsr
                             }
                             try
                             {
-                                XElement resultXml = XElement.Load(wbe.Result);
+                                XElement resultXml;
+                                using (System.IO.Stream result = wbe.Result)
+                                    resultXml = XElement.Load(result);
                                 // Old results are cleared only when the reply carries "dcount".
                                 // Otherwise the previous trains stay, and they are saved and shown
                                 // again.
@@ -343,7 +345,9 @@ namespace hsr
                             }
                             try
                             {
-                                XElement resultXml = XElement.Load(wbe.Result);
+                                XElement resultXml;
+                                using (System.IO.Stream result = wbe.Result)
+                                    resultXml = XElement.Load(result);
 
                                 //get prices
                                 var query = from row in resultXml.Element("prices").Elements("row")

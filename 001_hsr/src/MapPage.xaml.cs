@@ -37,7 +37,9 @@ namespace hsr
             titleText.Text = "高鐵" + station + "站";
             String stationsXmlUri = "/hsr;component/hsr_stations.xml";
             var stationsXmlResource = Application.GetResourceStream(new Uri(stationsXmlUri, UriKind.Relative));
-            XElement stationsXmlElement = XElement.Load(stationsXmlResource.Stream);
+            XElement stationsXmlElement;
+            using (System.IO.Stream stationsXmlStream = stationsXmlResource.Stream)
+                stationsXmlElement = XElement.Load(stationsXmlStream);
             var query = from el in stationsXmlElement.Elements("station")
                         where el.Attribute("name").Value == station
                         select el;
@@ -46,8 +48,8 @@ namespace hsr
             {
                 if (el.Attribute("name").Value == station)
                 {
-                    double lat = Convert.ToDouble(el.Attribute("lat").Value);
-                    double lon = Convert.ToDouble(el.Attribute("lon").Value);
+                    double lat = Convert.ToDouble(el.Attribute("lat").Value, System.Globalization.CultureInfo.InvariantCulture);
+                    double lon = Convert.ToDouble(el.Attribute("lon").Value, System.Globalization.CultureInfo.InvariantCulture);
                     GeoCoordinate pushpinGeo = new GeoCoordinate(lat, lon);
                     pushpin.SetValue(MapLayer.PositionProperty, pushpinGeo);
                     pushpinLayer.Visibility = Visibility.Visible;

@@ -108,7 +108,7 @@ namespace SelneZa.cc.alnero.utils
                         marketplaceDetailTask.Show();
                         return;
                     }
-                    else if (selectedItem.link.StartsWith("http://"))
+                    else if (selectedItem.link.StartsWith("http://") || selectedItem.link.StartsWith("https://"))
                     {
                         WebBrowserTask wbt = new WebBrowserTask();
                         wbt.Uri = new Uri(selectedItem.link, UriKind.Absolute);
@@ -322,6 +322,10 @@ namespace SelneZa.cc.alnero.utils
                             if (adItem.Attribute("name") != null)
                             {
                                 item.name = adItem.Attribute("name").Value;
+                            }
+                            if (adItem.Attribute("type") != null)
+                            {
+                                item.type = adItem.Attribute("type").Value;
                             }
                             if (adItem.Attribute("weight") != null)
                             {
