@@ -275,8 +275,8 @@ namespace hsr
 
         private void setTrainListBox()
         {
-            tableTH1From.Text = (string)App.queryParameters["from"].Value;
-            tableTH1To.Text = (string)App.queryParameters["to"].Value;
+            tableTH1From.Text = App.queryParameters["from"].Value;
+            tableTH1To.Text = App.queryParameters["to"].Value;
 
             tableTH1.Visibility = Visibility.Visible;
             noQueryText.Visibility = Visibility.Collapsed;

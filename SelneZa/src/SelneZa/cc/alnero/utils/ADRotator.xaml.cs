@@ -136,7 +136,7 @@ namespace SelneZa.cc.alnero.utils
             Grid grid = new Grid();
             if (background != null && background != "")
             {
-                grid.Background = (SolidColorBrush)GetColorFromHexa(background, Color.FromArgb(255, 80, 80, 80));
+                grid.Background = GetColorFromHexa(background, Color.FromArgb(255, 80, 80, 80));
             }
             else
             {
@@ -185,8 +185,8 @@ namespace SelneZa.cc.alnero.utils
             doubleAnimation.Duration = TimeSpan.FromMilliseconds(1000);
             // Rotates a further 180 degrees from the current angle, so repeated flips keep adding
             // half turns instead of snapping back.
-            doubleAnimation.From = (Double)rollTerm.RotationX;
-            doubleAnimation.To = (Double)rollTerm.RotationX + 180;
+            doubleAnimation.From = rollTerm.RotationX;
+            doubleAnimation.To = rollTerm.RotationX + 180;
             Storyboard.SetTarget(doubleAnimation, rollTerm);
             Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(PlaneProjection.RotationXProperty));
             storyboard.Children.Add(doubleAnimation);
@@ -214,8 +214,7 @@ namespace SelneZa.cc.alnero.utils
 
         public void addAdMob()
         {
-            BannerAd ad;
-            ad = new BannerAd();
+            BannerAd ad = new BannerAd();
             ad.AdUnitID = "YOUR_ADMOB_AD_UNIT_ID";
             // Failures are ignored; the default grid added below stays visible under the banner.
             ad.AdFailed += (s, err) => { };
@@ -230,7 +229,7 @@ namespace SelneZa.cc.alnero.utils
             Grid grid = new Grid();
             if (background != null && background != "")
             {
-                grid.Background = (SolidColorBrush)GetColorFromHexa(background, Color.FromArgb(255, 80, 80, 80));
+                grid.Background = GetColorFromHexa(background, Color.FromArgb(255, 80, 80, 80));
             }
             else
             {
@@ -240,7 +239,7 @@ namespace SelneZa.cc.alnero.utils
             TextBlock txt = new TextBlock() { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, FontSize = 24, Text = text };
             if (foreground != null && foreground != "")
             {
-                txt.Foreground = (SolidColorBrush)GetColorFromHexa(foreground, Colors.White);
+                txt.Foreground = GetColorFromHexa(foreground, Colors.White);
             }
             else
             {
@@ -259,8 +258,7 @@ namespace SelneZa.cc.alnero.utils
         {
             try
             {
-                SolidColorBrush value = new SolidColorBrush(Color.FromArgb((byte)Convert.ToInt32(hexaColor.Substring(1, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(3, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(5, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(7, 2), 16)));
-                return value;
+                return new SolidColorBrush(Color.FromArgb((byte)Convert.ToInt32(hexaColor.Substring(1, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(3, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(5, 2), 16), (byte)Convert.ToInt32(hexaColor.Substring(7, 2), 16)));
             }
             catch (Exception ex)
             {
