@@ -279,7 +279,7 @@ namespace Tests
             var shown = OnUi(() => front.Children.Single());
             WaitFor(() => front.Children.Single() != shown, 15); // the next pick, after the item's seconds
 
-            var pick = typeof(ADRotator).GetMethod("ramdomPick", BindingFlags.NonPublic | BindingFlags.Instance);
+            var pick = typeof(ADRotator).GetMethod("randomPick", BindingFlags.NonPublic | BindingFlags.Instance);
             var counts = Enumerable.Range(0, 6000).Select(_ => ((ADItem)pick.Invoke(ad, null)).name).GroupBy(n => n).ToDictionary(g => g.Key, g => g.Count());
             Assert.InRange(counts["timetable"], 2700, 3300); // weights 3, 1, 2
             Assert.InRange(counts["apps"], 800, 1200);

@@ -160,23 +160,23 @@ namespace hsr
             
             // These casts need each picker's SelectedItem to be a KeyValuePair<String,String>; a
             // null selection throws here.
-            KeyValuePair<String,String> p1 = (KeyValuePair<String,String>)this.fromPicker.SelectedItem;
-            KeyValuePair<String,String> p2 = (KeyValuePair<String,String>)this.toPicker.SelectedItem;
-            KeyValuePair<String,String> p3 = (KeyValuePair<String, String>)this.sdatePicker.SelectedItem;
-            KeyValuePair<String, String> p4 = (KeyValuePair<String, String>)this.timetablePicker.SelectedItem;
-            KeyValuePair<String, String> p5 = (KeyValuePair<String, String>)this.fromOrDestPicker.SelectedItem;
+            KeyValuePair<String,String> fromStation = (KeyValuePair<String,String>)this.fromPicker.SelectedItem;
+            KeyValuePair<String,String> toStation = (KeyValuePair<String,String>)this.toPicker.SelectedItem;
+            KeyValuePair<String,String> sdate = (KeyValuePair<String, String>)this.sdatePicker.SelectedItem;
+            KeyValuePair<String, String> timetable = (KeyValuePair<String, String>)this.timetablePicker.SelectedItem;
+            KeyValuePair<String, String> fromOrDest = (KeyValuePair<String, String>)this.fromOrDestPicker.SelectedItem;
 
             //keep parameters
-            App.queryParameters["from"] = p1;
+            App.queryParameters["from"] = fromStation;
             // Saved so setTrainListBox can label the results and a later start can restore the
             // pickers.
-            App.queryParameters["to"] = p2;
-            App.queryParameters["sdate"] = p3;
-            App.queryParameters["timetable"] = p4;
-            App.queryParameters["FromOrDest"] = p5;
+            App.queryParameters["to"] = toStation;
+            App.queryParameters["sdate"] = sdate;
+            App.queryParameters["timetable"] = timetable;
+            App.queryParameters["FromOrDest"] = fromOrDest;
 
             // Only the keys go into the URL; the values are used for display.
-            String queryUri = App.baseurl + "?from=" + p1.Key + "&to=" + p2.Key + "&sdate=" + p3.Key + "&timetable=" + p4.Key + "&FromOrDest=" + p5.Key + "&format=qml";
+            String queryUri = App.baseurl + "?from=" + fromStation.Key + "&to=" + toStation.Key + "&sdate=" + sdate.Key + "&timetable=" + timetable.Key + "&FromOrDest=" + fromOrDest.Key + "&format=qml";
             // The worker only starts the download. The parsing runs in the OpenReadCompleted
             // handler, off the UI thread.
             BackgroundWorker bw = new BackgroundWorker();
@@ -360,12 +360,12 @@ namespace hsr
                                 }
 
                                 //get timetables
-                                var qq = from row in resultXml.Element("timetables").Elements("row")
-                                         select row;
+                                var timetableQuery = from row in resultXml.Element("timetables").Elements("row")
+                                                     select row;
 
                                 Boolean backgroundChanged = false;
 
-                                foreach (var row in qq)
+                                foreach (var row in timetableQuery)
                                 {
                                     oneTrain.timetables.Add(new TimeTable
                                     {

@@ -20,7 +20,7 @@ namespace hsr
         HSRTrain currentTrain;
         OneTrain currentOneTrain;
         /// <summary>
-        /// Stays empty unless the navigation query carries "trid", in which case Loaded fills
+        /// Stays empty unless the navigation query carries "trid"; while it is empty, Loaded fills
         /// nothing.
         /// </summary>
         String trid = "";
@@ -82,10 +82,10 @@ namespace hsr
 
         private void THSRCButton_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            String hisMessage = "「高鐵南北行」會在乘車時間前10分鐘提醒您";
-            String hisCaption = "是否設定鬧鈴提醒乘車時間？";
+            String reminderMessage = "「高鐵南北行」會在乘車時間前10分鐘提醒您";
+            String reminderCaption = "是否設定鬧鈴提醒乘車時間？";
 
-            String lri_Content = "高鐵車次" +
+            String reminderContent = "高鐵車次" +
                                 this.currentTrain.trid + "即將於10分鐘後出發";
 
             String datestr = App.queryParameters["sdate"].Key + " " + this.currentTrain.depart;
@@ -97,7 +97,7 @@ namespace hsr
             // turned away with a message instead.
             if (RemindDateTime > DateTime.Now)
             {
-                if (MessageBox.Show(hisMessage, hisCaption, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+                if (MessageBox.Show(reminderMessage, reminderCaption, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
                     // Naming by tick count makes one reminder per departure time, so choosing the
                     // same train again replaces the old reminder instead of failing as a
@@ -106,7 +106,7 @@ namespace hsr
                     Reminder reminder = new Reminder(reminderName);
                     reminder.Title = "高鐵南北行";
                     reminder.BeginTime = RemindDateTime;
-                    reminder.Content = lri_Content;
+                    reminder.Content = reminderContent;
                     reminder.RecurrenceType = RecurrenceInterval.None;
                     reminder.NavigationUri = new Uri("/MainPage.xaml?resetReminder=" + reminderName, UriKind.RelativeOrAbsolute);
                     try

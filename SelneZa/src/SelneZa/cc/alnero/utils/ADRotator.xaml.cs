@@ -78,7 +78,7 @@ namespace SelneZa.cc.alnero.utils
         /// </summary>
         public void Refresh()
         {
-            selectedItem = ramdomPick();
+            selectedItem = randomPick();
             FrontGrid.Children.Clear();
             if (selectedItem.image != null && selectedItem.image != "")
             {
@@ -180,14 +180,14 @@ namespace SelneZa.cc.alnero.utils
 
             DoubleAnimation doubleAnimation = new DoubleAnimation();
             var easingFunction = new QuadraticEase { EasingMode = EasingMode.EaseInOut };
-            var rollTerm = this.adRotator.Projection as PlaneProjection;
+            var projection = this.adRotator.Projection as PlaneProjection;
             doubleAnimation.EasingFunction = easingFunction;
             doubleAnimation.Duration = TimeSpan.FromMilliseconds(1000);
             // Rotates a further 180 degrees from the current angle, so repeated flips keep adding
             // half turns instead of snapping back.
-            doubleAnimation.From = rollTerm.RotationX;
-            doubleAnimation.To = rollTerm.RotationX + 180;
-            Storyboard.SetTarget(doubleAnimation, rollTerm);
+            doubleAnimation.From = projection.RotationX;
+            doubleAnimation.To = projection.RotationX + 180;
+            Storyboard.SetTarget(doubleAnimation, projection);
             Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(PlaneProjection.RotationXProperty));
             storyboard.Children.Add(doubleAnimation);
 
@@ -386,7 +386,7 @@ namespace SelneZa.cc.alnero.utils
         }
 
 
-        ADItem ramdomPick()
+        ADItem randomPick()
         {
             Random rand = new Random();
             // Picks 0 up to the last item's total minus one. With totals 3, 4, 6, a value of 0-2
